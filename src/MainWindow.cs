@@ -26,7 +26,7 @@ using Zahvat.Viewer;
 namespace Zahvat;
 
 /// Окно настроек: Mica, скруглённые углы. Закрывается, но остаётся жить в трее.
-internal sealed class MainWindow : Window
+internal sealed partial class MainWindow : Window
 {
     private readonly Controller _app;
     private readonly FrameworkElement _root;
@@ -39,10 +39,6 @@ internal sealed class MainWindow : Window
     private const double SlowFps = 24;
     private int _recentTicket;               // номер последнего запроса недавних снимков
 
-    /// <summary>
-    /// A name absent from ui.xaml returns null, and an element of another type throws on the cast.
-    /// </summary>
-    private T F<T>(string name) where T : class => (T)_root.FindName(name);
 
     private readonly DispatcherTimer _pillTimer = new() { Interval = TimeSpan.FromMilliseconds(400) };
     private readonly DispatcherTimer _slow = new(DispatcherPriority.Render)
@@ -290,8 +286,6 @@ internal sealed class MainWindow : Window
         cb.Unchecked += (_, _) => Apply(false);
     }
 
-    /// Настройка записана: дальше — сохранить и показать как есть.
-    private void Changed() { _app.Settings.Save(); Refresh(); }
 
     /// Полоса пробного периода: видна только в пробном режиме.
     public void TrialRefresh()
@@ -894,59 +888,5 @@ internal sealed class MainWindow : Window
         // The current hotkeys are paused so that pressing one of them while recording reaches the
         // window and does not trigger a capture.
         _app.PauseHotkeys();
-    }
-
-    private void StopRecording(Hotkey? k)
-    {
-        if (_recording == null) return;
-        if (k != null)
-        {
-            // The button's Name decides which setting receives the combination. A button outside
-            // these three names changes nothing, but it is still saved.
-            switch (((FrameworkElement)_recording).Name)
-            {
-                case "KeyRegion": _app.Settings.RegionKey = k; break;
-                case "KeyScreen": _app.Settings.ScreenKey = k; break;
-                case "KeyScroll": _app.Settings.ScrollKey = k; break;
-            }
-            _app.Settings.Save();
-        }
-        _recording.Tag = null;
-        _recording = null;
-        _app.ResumeHotkeys();
-        // Refresh runs after _recording is cleared, so the buttons show the combinations again
-        // instead of the prompt.
-        Refresh();
-    }
-
-    private void OnRecordKey(object sender, System.Windows.Input.KeyEventArgs e)
-    {
-        if (_recording == null) return;
-        // System-клавиша — Alt/F10 и алфавитные с Alt: под ними .Key бывал Key.System.
-        var key = e.Key == Key.System ? e.SystemKey : e.Key;
-        var up = e.RoutedEvent == Keyboard.PreviewKeyUpEvent;
-        e.Handled = true;
-        // PrtSc ловим на отпускании, прочие клавиши — на нажатии.
-        if (key == Key.Snapshot ? !up : up) return;
-        // Escape cancels and keeps the old combination. Backspace or Delete saves an empty Hotkey
-        // and clears the assignment.
-        if (key == Key.Escape) { StopRecording(null); return; }
-        if (key == Key.Back || key == Key.Delete) { StopRecording(new Hotkey()); return; }
-
-        // A modifier on its own does not end recording. The wait continues for a non-modifier key
-        // pressed with it.
-        if (key is Key.LeftShift or Key.RightShift or Key.LeftCtrl or Key.RightCtrl
-            or Key.LeftAlt or Key.RightAlt or Key.LWin or Key.RWin) return;
-
-        var mods = 0;
-        var held = Keyboard.Modifiers;
-        // These bit values are the Win32 RegisterHotKey modifier flags. Example: Ctrl+Shift gives
-        // 6.
-        if (held.HasFlag(ModifierKeys.Alt)) mods |= 1;      // MOD_ALT
-        if (held.HasFlag(ModifierKeys.Control)) mods |= 2;  // MOD_CONTROL
-        if (held.HasFlag(ModifierKeys.Shift)) mods |= 4;    // MOD_SHIFT
-        if (held.HasFlag(ModifierKeys.Windows)) mods |= 8;  // MOD_WIN
-
-        StopRecording(new Hotkey(KeyInterop.VirtualKeyFromKey(key), mods));
     }
 }

@@ -13,9 +13,8 @@ using Brushes = System.Windows.Media.Brushes;
 namespace Zahvat;
 
 /// <summary>Borderless notification in the bottom-right corner of the work area; only one is shown at a time.</summary>
-internal sealed class Toast : Window
+internal sealed partial class Toast : Window
 {
-    private static Toast? _current;
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(10) };
 
     /// <summary>Duration of the fade-in and rise when the toast appears.</summary>
@@ -27,19 +26,6 @@ internal sealed class Toast : Window
     /// </summary>
     private static readonly Thickness ShadowRoom = new(30, 20, 40, 50);
     private const double Edge = 12;
-
-    /// <summary>Replaces the current toast. An error is always shown as a warning and stays until closed.</summary>
-    public static void Show(string title, string? detail, BitmapSource? thumb, string? file,
-        bool warn = false, bool sticky = false, bool error = false,
-        string? action = null, Action? onAction = null)
-    {
-        // Closing first runs the old toast's Closed handler while it is still current, then the
-        // field is overwritten by the new one.
-        _current?.Close();
-        _current = new Toast(title, detail, thumb, file,
-            warn: warn || error, sticky: sticky || error, error: error, action: action, onAction: onAction);
-        _current.Show();
-    }
 
     /// <summary>Screenshot toast with thumbnail, edit and folder links. With <paramref name="deferred"/>
     /// the window is shown invisible and only appears after <see cref="Reveal"/>.</summary>
@@ -101,13 +87,10 @@ internal sealed class Toast : Window
         new(title, note, thumb, file, warn: note != null, sticky: false, error: false,
             action: "Изменить", onAction: onEdit, shot: true);
 
-    public static void HideNow() { _current?.Close(); _current = null; }
     /// <summary>
     /// A deferred toast that has not been revealed yet still counts as visible.
     /// </summary>
     public static bool Visible => _current != null;
-    public static void Update(string detail)
-    { if (_current?._detail != null) _current._detail.Text = detail; }
 
     private readonly bool _sticky;
 
@@ -523,7 +506,4 @@ internal sealed class Toast : Window
         h.Click += (_, _) => { act(); Close(); };
         return h;
     }
-
-    private static void Open(string target, string? args)
-    { try { Elevation.ShellOpen(target, args); } catch { } }
 }

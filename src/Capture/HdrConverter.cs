@@ -26,6 +26,9 @@ public static class HdrConverter {
         return t;
     }
 
+    /// <summary>Поворот DXGI «без поворота» (1=0°).</summary>
+    public const int Passthrough = 1;
+
     /// <summary>Scalar → гамма-кодированный байт.</summary>
     public static byte Encode(double linear) {
         // The negated comparison also sends NaN to 0.

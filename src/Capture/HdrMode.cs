@@ -1,0 +1,4 @@
+namespace Zahvat.Capture;
+
+/// <summary>Как сводить HDR в SDR: точно (ярче белого — белое) или поджимая блики.</summary>
+public enum HdrMode { Exact, Compress }
