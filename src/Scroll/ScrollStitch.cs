@@ -54,6 +54,8 @@ internal sealed class ScrollStitch
         Steps++;
         LastShift = shift;
         LastBand = bot - top;
+        // Rows below the band (the first frame's footer) are dropped before the new rows go on.
+        if (_rows.Count > TotalShift + bot) _rows.RemoveRange(TotalShift + bot, _rows.Count - TotalShift - bot);
         TotalShift += shift;
         _bot = bot;
         for (var p = Math.Max(_rows.Count, TotalShift); p < TotalShift + bot; p++) _rows.Add(Row(frame, p - TotalShift));
