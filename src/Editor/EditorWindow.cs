@@ -181,7 +181,7 @@ sealed class EditorWindow : Window
         bar.PipetteRequested += () => ((ToggleButton)F("ToolPick")).IsChecked = true;
         c.ColorPicked += (col, byPipette) =>
         {
-            bar.Set(col);
+            bar.Set(col, remember: true);
             // A colour taken by the pipette switches straight back to the drawing tool. A colour
             // taken with Alt+click keeps the current tool.
             if (byPipette) ((ToggleButton)F(NameOf(c.DrawTool))).IsChecked = true;
