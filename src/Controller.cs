@@ -47,8 +47,8 @@ sealed class Controller
         _app = app;
         License = new LicenseManager(
             Settings.Dir, Fingerprint.Compute(),
-            new LicenseClient("https://valvavex.example/api/zahvat/activate", "1.0.1"),
-            log: App.Log);
+            new LicenseClient(LicenseCore.ActivateUrl, "1.0.1"),
+            log: App.Log, trialMark: new RegistryTrialMark());
     }
 
     public bool LicenseActive => License.IsActive;
@@ -117,6 +117,7 @@ sealed class Controller
     public void Start()
     {
         LoadLicense();
+        License.BeginTrial();
         _keys = new Hotkeys();
         RegisterKeys();
         BuildTray();
@@ -173,6 +174,20 @@ sealed class Controller
     {
         License.Evaluate();
         License.Touch();
+        if (!_checking && License.TrialSyncDue)
+        {
+            _checking = true;
+            try { await License.SyncTrialAsync(); }
+            catch (Exception ex) { App.Log("Пробный период: сбой запроса — " + ex); }
+            finally { _checking = false; }
+        }
+        if (License.State == LicenseState.Trial && _warnedOn != DateTime.Today
+            && TrialText.Days(License.TrialLeft) is var d and <= 2)
+        {
+            _warnedOn = DateTime.Today;
+            if (d == 2) Toast.ShowTrial(TrialText.ToastTwoTitle, TrialText.ToastTwoText, OpenShop, ShowActivation);
+            else Toast.ShowTrial(TrialText.ToastLastTitle, TrialText.ToastLastText, OpenShop, ShowActivation);
+        }
         // Evaluate and Touch run on every tick. The refresh is skipped while an earlier one is
         // still awaiting, since the timer and the first call can overlap.
         if (_checking || !License.RefreshDue) return;
@@ -223,7 +238,7 @@ sealed class Controller
     bool Licensed()
     {
         License.Evaluate();
-        if (License.IsActive) return true;
+        if (License.CanWork) return true;
         _settingsWindow?.Hide();
         ShowActivation();
         return false;
@@ -241,7 +256,7 @@ sealed class Controller
             {
                 _activation = null;
                 // Closing the key window without an active licence ends the program.
-                if (!License.IsActive) _app.Shutdown();
+                if (!License.CanWork) _app.Shutdown();
             };
         }
         _activation.Refresh();
@@ -298,6 +313,12 @@ sealed class Controller
         if (_update == null) return;
         try { Elevation.ShellOpen(_update.Url); }
         catch (Exception ex) { App.Log("Обновление: страница не открылась — " + ex.GetType().Name); }
+    }
+
+    public void OpenShop()
+    {
+        try { Elevation.ShellOpen(LicenseCore.ShopUrl); }
+        catch (Exception ex) { App.Log("Магазин: страница не открылась — " + ex.GetType().Name); }
     }
 
     void RegisterKeys()
