@@ -230,7 +230,7 @@ internal static class FileIcons
         double spacing = N(el, "letter-spacing");
         int weight = (int)N(el, "font-weight", 400);
         var typeface = new System.Windows.Media.Typeface(
-            Zahvat.Viewer.FontStore.Manrope,
+            FontStore.Manrope,
             System.Windows.FontStyles.Normal, System.Windows.FontWeight.FromOpenTypeWeight(weight),
             System.Windows.FontStretches.Normal);
         System.Windows.Media.FormattedText Ft(string s) => new(s, System.Globalization.CultureInfo.InvariantCulture,

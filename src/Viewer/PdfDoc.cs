@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
-using Vortice.Direct2D1;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 
@@ -24,9 +23,6 @@ public sealed partial class PdfDoc : IDisposable
 
     // Общее для всех документов устройство рендера.
     private static ID3D11Device _d3d; private static IDXGIDevice _dxgi;
-    private static ID2D1Factory1 _d2f;
-    private static ID2D1Device _d2d;
-    private static ID2D1DeviceContext _ctx;
     private static IntPtr _native;
 
     [DllImport("combase.dll")] private static extern int RoInitialize(int type);
@@ -87,9 +83,6 @@ public sealed partial class PdfDoc : IDisposable
     {
         // Released from the most dependent object down to the D3D device it was built on.
         if (_native != IntPtr.Zero) { Marshal.Release(_native); _native = IntPtr.Zero; }
-        _ctx?.Dispose(); _ctx = null;
-        _d2d?.Dispose(); _d2d = null;
-        _d2f?.Dispose(); _d2f = null;
         _dxgi?.Dispose(); _dxgi = null;
         _d3d?.Dispose(); _d3d = null;
     }
