@@ -13,8 +13,6 @@ namespace Zahvat.Viewer;
 // Открытие и отрисовка страниц: Windows.Data.Pdf через IPdfRendererNative в текстуру D3D11.
 public sealed partial class PdfDoc
 {
-    private struct PointI { public int X, Y; }
-
     /// <summary>Открыть документ из файла или байтов; выполняется на рабочем потоке.</summary>
     private static unsafe PdfDoc OpenNow(string path, byte[]? data)
     {
@@ -27,7 +25,8 @@ public sealed partial class PdfDoc
         {
             Ok(CreateRandomAccessStreamOverStream(mem, 0, ref IID_IRandomAccessStream, out doc._stream), "поток");
 
-            Ok(WindowsCreateString("Windows.Data.Pdf.PdfDocument", 28, out var cls), "имя класса");
+            const string name = "Windows.Data.Pdf.PdfDocument";
+            Ok(WindowsCreateString(name, name.Length, out var cls), "имя класса");
             try { Ok(RoGetActivationFactory(cls, ref IID_IPdfDocumentStatics, out factory), "фабрика PdfDocument"); }
             finally { WindowsDeleteString(cls); }
 
@@ -58,12 +57,12 @@ public sealed partial class PdfDoc
             Ok(((delegate* unmanaged[Stdcall]<IntPtr, uint*, int>)Slot(d, 7))(d, &count), "число страниц");
             doc.PageCount = (int)count;
             doc.Sizes = new (double W, double H)[count];
+            float* size = stackalloc float[2];   // Windows.Foundation.Size in DIPs
             for (uint i = 0; i < count; i++)
             {
                 IntPtr page = doc.Page((int)i);
                 try
                 {
-                    float* size = stackalloc float[2];
                     Ok(((delegate* unmanaged[Stdcall]<IntPtr, float*, int>)Slot(page, 10))(page, size), "размер страницы");
                     doc.Sizes[i] = (size[0], size[1]);
                 }
@@ -100,18 +99,18 @@ public sealed partial class PdfDoc
     {
         if (_native != IntPtr.Zero) return;
         GpuRelease();
-        var flags = (uint)DeviceCreationFlags.BgraSupport;
-        if (D3D11.D3D11CreateDevice(IntPtr.Zero, DriverType.Hardware, IntPtr.Zero, flags, null!, 0, D3D11.SdkVersion, out _d3d, out _, out var ctx).Failure)
-            D3D11.D3D11CreateDevice(IntPtr.Zero, DriverType.Warp, IntPtr.Zero, flags, null!, 0, D3D11.SdkVersion, out _d3d, out _, out ctx).CheckError();
-        ctx?.Dispose();
-        _dxgi = _d3d!.QueryInterface<IDXGIDevice>();
+        FeatureLevel[] levels = [FeatureLevel.Level_11_0, FeatureLevel.Level_10_1, FeatureLevel.Level_10_0, FeatureLevel.Level_9_3, FeatureLevel.Level_9_1];
+        if (D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport, levels, out var dev).Failure)
+            D3D11.D3D11CreateDevice(null, DriverType.Warp, DeviceCreationFlags.BgraSupport, levels, out dev).CheckError();
+        _d3d = dev!;
+        _dxgi = _d3d.QueryInterface<IDXGIDevice>();
         Ok(PdfCreateRenderer(_dxgi.NativePointer, out _native), "рендерер PDF");
     }
 
     /// <summary>Нарисовать страницу в width×height пикселей; выполняется на рабочем потоке.</summary>
     private unsafe BitmapSource RenderNow(int page, int width, int height)
     {
-        if (_disposed || _doc == IntPtr.Zero) throw new ObjectDisposedException("PDF уже закрыт");
+        if (_doc == IntPtr.Zero) throw new ObjectDisposedException("PDF уже закрыт");
         double k = Math.Min(1, Math.Sqrt(MaxPixels / ((double)width * height)));
         k = Math.Min(k, Math.Min(16384.0 / width, 16384.0 / height));
         int w = Math.Max(1, (int)(width * k)), h = Math.Max(1, (int)(height * k));
@@ -125,8 +124,8 @@ public sealed partial class PdfDoc
             using var surface = target.QueryInterface<IDXGISurface>();
             var prm = new RenderParams { Width = (uint)w, Height = (uint)h, R = 1, G = 1, B = 1, A = 1, IgnoreHighContrast = 1 };
             // IPdfRendererNative::RenderPageToSurface
-            Ok(((delegate* unmanaged[Stdcall]<IntPtr, IntPtr, IntPtr, PointI, RenderParams*, int>)Slot(_native, 3))(
-                   _native, p, surface.NativePointer, default, &prm), "отрисовка страницы " + (page + 1));
+            Ok(((delegate* unmanaged[Stdcall]<IntPtr, IntPtr, IntPtr, long, RenderParams*, int>)Slot(_native, 3))(
+                   _native, p, surface.NativePointer, 0L /* POINT {0,0} by value */, &prm), "отрисовка страницы " + (page + 1));
 
             using var staging = _d3d.CreateTexture2D(new Texture2DDescription(Format.B8G8R8A8_UNorm, (uint)w, (uint)h, 1, 1,
                                                                                BindFlags.None, ResourceUsage.Staging, CpuAccessFlags.Read));

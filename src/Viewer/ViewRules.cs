@@ -229,4 +229,29 @@ public static class ViewRules
         double mp = (double)w * h / 1e6;
         return mp < 1 ? "" : mp.ToString("0.0", CultureInfo.GetCultureInfo("ru-RU")) + " Мп";
     }
+
+    /// <summary>Просматриваемые файлы папки в порядке Проводника: числа в именах сравниваются как числа.</summary>
+    public static List<string> FolderOrder(IEnumerable<string> files) =>
+        files.Where(IsImage).Order(Comparer<string>.Create((a, b) => NaturalCompare(Path.GetFileName(a), Path.GetFileName(b)))).ToList();
+
+    private static int NaturalCompare(string a, string b)
+    {
+        int i = 0, j = 0;
+        while (i < a.Length && j < b.Length)
+        {
+            int c;
+            if (char.IsAsciiDigit(a[i]) && char.IsAsciiDigit(b[j]))
+            {
+                int si = i, sj = j;
+                while (i < a.Length && char.IsAsciiDigit(a[i])) i++;
+                while (j < b.Length && char.IsAsciiDigit(b[j])) j++;
+                // Leading zeros are dropped, so a longer run of digits is the larger number.
+                string x = a[si..i].TrimStart('0'), y = b[sj..j].TrimStart('0');
+                c = x.Length != y.Length ? x.Length.CompareTo(y.Length) : string.CompareOrdinal(x, y);
+            }
+            else c = string.Compare(a, i++, b, j++, 1, StringComparison.CurrentCultureIgnoreCase);
+            if (c != 0) return c;
+        }
+        return (a.Length - i).CompareTo(b.Length - j);
+    }
 }
