@@ -129,7 +129,7 @@ public sealed partial class PdfDoc
 
             using var staging = _d3d.CreateTexture2D(new Texture2DDescription(Format.B8G8R8A8_UNorm, (uint)w, (uint)h, 1, 1,
                                                                                BindFlags.None, ResourceUsage.Staging, CpuAccessFlags.Read));
-            using var ctx = _d3d.ImmediateContext;
+            var ctx = _d3d.ImmediateContext;   // cached by the device wrapper: not disposed here
             ctx.CopyResource(staging, target);
             var map = ctx.Map(staging, 0, MapMode.Read);
             var px = new byte[w * h * 4];
