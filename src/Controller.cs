@@ -886,7 +886,8 @@ sealed class Controller
             return Task.CompletedTask;
         }
 
-        return Output_(img, "", action, null, note);
+        var hdr = shots.Any(s => s.Hdr && s.X < r.X + r.Width && r.X < s.X + s.Width && s.Y < r.Y + r.Height && r.Y < s.Y + s.Height);
+        return Output_(img, "", action, null, note, hdr: hdr);
     }
 
     /// <summary>Редактор открывается из обоих мест: из захвата и из просмотра.</summary>
@@ -925,7 +926,7 @@ sealed class Controller
     /// editOf — исправленный файл: правка пишется рядом с ним.
     /// </summary>
     async Task<bool> Output_(Image32 img, string suffix, OutputAction action,
-                             Func<string, string> retitle, string note, string editOf = null)
+                             Func<string, string> retitle, string note, string editOf = null, bool hdr = false)
     {
         var format = Settings.Format;
         var ext = Settings.Extension;
@@ -1018,6 +1019,7 @@ sealed class Controller
                 var fmt = format;
                 var quality = Settings.JpegQuality;
                 await Task.Run(() => Output.SaveFile(final, to, fmt, quality));
+                if (hdr) HdrMarks.Add(path);
             }
             catch (Exception ex)
             {
