@@ -74,7 +74,8 @@ internal static class ScreenCapture
     static unsafe MonitorShot Duplicate(IDXGIAdapter1 adapter, IDXGIOutput output,
         IDictionary<string, double> whites, HdrMode mode, List<string>? log)
     {
-        D3D11.D3D11CreateDevice(adapter, DriverType.Unknown, DeviceCreationFlags.BgraSupport, null!, out var device).CheckError();
+        D3D11.D3D11CreateDevice(adapter, DriverType.Unknown, DeviceCreationFlags.BgraSupport,
+            new[] { FeatureLevel.Level_11_0, FeatureLevel.Level_10_1, FeatureLevel.Level_10_0 }, out var device).CheckError();
         using (device)
         using (var o6 = output.QueryInterfaceOrNull<IDXGIOutput6>())
         {
@@ -108,7 +109,6 @@ internal static class ScreenCapture
                 staging = device.CreateTexture2D(td);
                 ctx.CopyResource(staging, tex);
             }
-            dup.ReleaseFrame();
 
             using (staging)
             {
@@ -149,6 +149,7 @@ internal static class ScreenCapture
                 }
                 finally { ctx.Unmap(staging, 0); }
             }
+            dup.ReleaseFrame();   // after Map: the copy has finished
             return shot;
         }
     }
