@@ -1067,6 +1067,8 @@ sealed class Controller
         // Окно просмотра показывает сохранённую правку.
         if (failed == null && save && editOf != null)
             _viewer?.FileSaved(path);
+        if (failed == null && save)
+            _settingsWindow?.RecentChanged();
 
         if (failed != null)
         {
