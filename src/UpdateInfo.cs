@@ -51,7 +51,7 @@ static class UpdateCheck
             // One client is created and reused, so its User-Agent keeps the appVersion from the
             // first call.
             _http ??= CreateHttp(appVersion);
-            using var res  = await _http.GetAsync(LatestUrl, ct).ConfigureAwait(false);
+            using var res  = await _http.GetAsync(Environment.GetEnvironmentVariable("ZAHVAT_UPDATE_URL") is { Length: > 0 } u ? u : LatestUrl, ct).ConfigureAwait(false);
             // Ошибочный статус — считаем, что обновлений нет.
             if (!res.IsSuccessStatusCode) return null;
             string json = await res.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
