@@ -28,7 +28,7 @@ internal static class AdminSetup
 			svc.GetFolder("\\").GetTask(TaskName);
 			return true;
 		}
-		catch (UnauthorizedAccessException) { return true; }   // there, but hidden from a process without rights
+		catch (Exception ex) when ((uint)ex.HResult == 0x80070005) { return true; }   // there, but hidden from a process without rights
 		catch { return false; }
 	}
 
@@ -82,7 +82,6 @@ internal static class AdminSetup
 	public static int RemoveElevated()
 	{
 		var home = Remove(true);
-		if (TaskExists()) return 1;
 		try
 		{
 			Elevation.ShellOpen(home ?? Environment.ProcessPath!, "--after --show");
