@@ -92,7 +92,17 @@ internal static class ScreenCapture
 
             using var o1 = output.QueryInterface<IDXGIOutput1>();
             using var dup = hdr ? o6!.DuplicateOutput1(device!, new[] { Format.R16G16B16A16_Float }) : o1.DuplicateOutput(device!);
-            dup.AcquireNextFrame(1000, out _, out var res).CheckError();
+            // A frame with LastPresentTime 0 brings only a pointer update and no desktop image yet
+            // (a black surface): release it and take the next; a static desktop times out to GDI.
+            IDXGIResource res;
+            for (int i = 0; ; i++)
+            {
+                dup.AcquireNextFrame(1000, out var info, out res).CheckError();
+                if (info.LastPresentTime != 0) break;
+                res.Dispose();
+                dup.ReleaseFrame();
+                if (i == 3) throw new TimeoutException("нет кадра рабочего стола");
+            }
             using var ctx = device!.ImmediateContext;
             int rotation = (int)dup.Description.Rotation;
             ID3D11Texture2D staging;
