@@ -125,8 +125,10 @@ internal sealed class ScrollStitch
     int FindShift(byte[] old, byte[] cur, int top, int bot, int x0, int x1, int expected)
     {
         var band = bot - top;
-        var ho = Hashes(old, top, bot, x0, x1, out var flat);
-        var hc = Hashes(cur, top, bot, x0, x1, out _);
+        // Rows are compared without the edge columns: a scrollbar thumb there moves at its own pace.
+        var e = Math.Min(64, (x1 - x0) / 4);
+        var ho = Hashes(old, top, bot, x0 + e, x1 - e, out var flat);
+        var hc = Hashes(cur, top, bot, x0 + e, x1 - e, out _);
         int best = -1, bestGood = 0;
         for (var s = 0; s <= band - Math.Max(4, band / 8); s++)
         {

@@ -102,4 +102,25 @@ public class ScrollTests
         ScrollCompose.Compose(bg, bw, bh, parts, 190, out ih);
         Assert.Equal(190, ih);
     }
+
+    [Fact]
+    public void ScrollbarThumbMovingAtItsOwnPaceDoesNotBreakTheMatch()
+    {
+        // A classic scrollbar in columns [36, 40): its 20-row thumb moves 80 rows down over the page.
+        var page = Noise(300, 1);
+        byte[] WithBar(int at)
+        {
+            var f = Frame(page, at);
+            for (var r = 0; r < View; r++)
+                for (var x = 36; x < W; x++)
+                    f.AsSpan(((Top + r) * W + x) * 4, 4).Fill(r >= at * 60 / 220 && r < at * 60 / 220 + 20 ? (byte)0x80 : (byte)0xF0);
+            return f;
+        }
+        var st = new ScrollStitch(W, H, WithBar(0));
+        foreach (var at in new[] { 30, 65, 120, 180, 220 })
+            Assert.Equal(ScrollStitch.Step.Moved, st.Add(WithBar(at), 0));
+        var img = st.Result(out _, out var h, 30_000, ScrollStitch.Span.Full);
+        Assert.Equal((0, H + 220), (st.Seams, h));
+        Assert.Equal(Rows(page, W, 0, 300, 0, 36), Rows(img, W, Top, 300, 0, 36));
+    }
 }
