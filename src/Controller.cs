@@ -1040,7 +1040,6 @@ sealed class Controller
                 var fmt = format;
                 var quality = Settings.JpegQuality;
                 await Task.Run(() => Output.SaveFile(final, to, fmt, quality));
-                if (hdr) HdrMarks.Add(path);
             }
             catch (Exception ex)
             {
@@ -1068,7 +1067,11 @@ sealed class Controller
         if (failed == null && save && editOf != null)
             _viewer?.FileSaved(path);
         if (failed == null && save)
+        {
+            // The shot is saved already; a marks file that can't be written only loses its badge.
+            if (hdr) try { HdrMarks.Add(path); } catch (Exception ex) { App.Log("Метки HDR: не записаны — " + ex.GetType().Name); }
             _settingsWindow?.RecentChanged();
+        }
 
         if (failed != null)
         {
