@@ -1,7 +1,7 @@
 // Stand-in for the licence server, for local runs and tests: it always refuses.
 // POST …/activate → 403 {"ok":false,"error":"key_not_found"}, POST …/trial → 403
 // {"ok":false,"error":"trial_unavailable"}, anything else → 404. It issues no licence.
-// Run: LicenseServer [port] (default 8765), listening on http://127.0.0.1:<port>/.
+// Run: LicenseServer [port] (default 8765), listening on http://localhost:<port>/.
 using System.Net;
 using System.Text;
 
@@ -9,11 +9,11 @@ namespace LicenseServer;
 
 public static class Server
 {
-    /// <summary>Starts answering on 127.0.0.1:<paramref name="port"/>; disposing the listener stops it.</summary>
+    /// <summary>Starts answering on localhost:<paramref name="port"/>; disposing the listener stops it.</summary>
     public static HttpListener Start(int port)
     {
         var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Prefixes.Add($"http://localhost:{port}/");
         listener.Start();
         _ = Task.Run(() => Serve(listener));
         return listener;
@@ -54,7 +54,7 @@ public static class Server
     {
         var port = args.Length > 0 ? int.Parse(args[0]) : 8765;
         using var listener = Start(port);
-        Console.WriteLine($"LicenseServer: http://127.0.0.1:{port}/ — refuses every key and trial");
+        Console.WriteLine($"LicenseServer: http://localhost:{port}/ — refuses every key and trial");
         Thread.Sleep(Timeout.Infinite);
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the update endpoint, for local runs and tests only: serves the bytes of one JSON
-// file at GET /api/zahvat/latest on http://127.0.0.1:<port>/ (read on each request); anything
-// else is 404. Point the app at it with ZAHVAT_UPDATE_URL=http://127.0.0.1:<port>/api/zahvat/latest.
+// file at GET /api/zahvat/latest on http://localhost:<port>/ (read on each request); anything
+// else is 404. Point the app at it with ZAHVAT_UPDATE_URL=http://localhost:<port>/api/zahvat/latest.
 // Usage: UpdateServer <json-file> [port]
 using System.Net;
 
@@ -8,11 +8,11 @@ namespace UpdateServer;
 
 public static class Server
 {
-	/// <summary>Starts serving <paramref name="file"/> on 127.0.0.1:<paramref name="port"/>; dispose to stop.</summary>
+	/// <summary>Starts serving <paramref name="file"/> on localhost:<paramref name="port"/>; dispose to stop.</summary>
 	public static IDisposable Start(string file, int port)
 	{
 		var listener = new HttpListener();
-		listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+		listener.Prefixes.Add($"http://localhost:{port}/");
 		listener.Start();
 		_ = Task.Run(async () =>
 		{
@@ -56,7 +56,7 @@ public static class Program
 		}
 		var port = args.Length > 1 ? int.Parse(args[1]) : 8766;
 		using var server = Server.Start(Path.GetFullPath(args[0]), port);
-		Console.WriteLine($"UpdateServer: http://127.0.0.1:{port}/api/zahvat/latest serves {args[0]}; Enter stops");
+		Console.WriteLine($"UpdateServer: http://localhost:{port}/api/zahvat/latest serves {args[0]}; Enter stops");
 		Console.ReadLine();
 	}
 }

@@ -81,7 +81,7 @@ public class ShellTests
         var port = ((IPEndPoint)free.LocalEndpoint).Port;
         free.Stop();
         using var server = UpdateServer.Server.Start(file, port);
-        Environment.SetEnvironmentVariable("ZAHVAT_UPDATE_URL", $"http://127.0.0.1:{port}{path}");
+        Environment.SetEnvironmentVariable("ZAHVAT_UPDATE_URL", $"http://localhost:{port}{path}");
 
         var info = await UpdateCheck.FetchAsync("1.0.1");
         Assert.Equal(version, info?.Version);
