@@ -47,7 +47,7 @@ sealed class Controller
         _app = app;
         License = new LicenseManager(
             Settings.Dir, Fingerprint.Compute(),
-            new LicenseClient(LicenseCore.ActivateUrl, "1.0.1"),
+            new LicenseClient(Environment.GetEnvironmentVariable("ZAHVAT_LICENSE_URL") is { Length: > 0 } u ? u : LicenseCore.ActivateUrl, "1.0.1"),
             log: App.Log, trialMark: new RegistryTrialMark());
     }
 
@@ -118,7 +118,7 @@ sealed class Controller
     {
         LoadLicense();
         License.BeginTrial();
-        _keys = new Hotkeys();
+        _keys = new Hotkeys(keyboardFallback: true);
         RegisterKeys();
         BuildTray();
 
@@ -142,6 +142,10 @@ sealed class Controller
                     Settings.BadSaved
                         ? $"Старый файл сохранён как {Settings.BadFile}."
                         : "Выберите нужное заново в настройках."));
+            // The bad file is kept aside: write the defaults so the next start is not reset again.
+            if (Settings.BadSaved)
+                try { Settings.Save(); }
+                catch (Exception ex) { App.Log("Настройки: умолчания не записаны — " + ex.GetType().Name); }
         }
 
         WatchLicense();
