@@ -87,7 +87,7 @@ internal sealed class CaptureSession
             }
             if (_dragged)
             {
-                Highlight = Clip(Math.Min(_x0, p.X), Math.Min(_y0, p.Y), Math.Max(_x0, p.X), Math.Max(_y0, p.Y));
+                Highlight = Clip(Math.Min(_x0, p.X), Math.Min(_y0, p.Y), Math.Max(_x0, p.X) + 1, Math.Max(_y0, p.Y) + 1);
             }
         }
         else if (!InRefine)

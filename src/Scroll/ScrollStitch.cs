@@ -45,11 +45,13 @@ internal sealed class ScrollStitch
         if (shift == 0) return Step.NoMove;
         if (shift < 0)
         {
+            // A small block changing in place (a caret, an animation) is not a scroll.
+            if (Steps > 0 && bot - top < LastBand / 2) return Step.NoMove;
             if (expectedShift <= 0) return Step.Unsure;
             shift = Math.Min(expectedShift, bot - top);
             Seams++;
         }
-        if (Steps == 0) FirstTop = top;
+        if (Steps == 0 || top < FirstTop) FirstTop = top;
         (_x0, _x1) = Steps == 0 ? (x0, x1) : (Math.Min(_x0, x0), Math.Max(_x1, x1));
         Steps++;
         LastShift = shift;

@@ -71,7 +71,7 @@ internal sealed class ViewerWindow : Window
         _path = path;
         Title = Path.GetFileName(path) + " — Захват";
         var dir = Path.GetDirectoryName(path);
-        if (dir != _folder) ReadFolder(dir);
+        if (dir != _folder || !_files.Exists(f => string.Equals(f, path, StringComparison.OrdinalIgnoreCase))) ReadFolder(dir);
         await _sourceReady.Task;
         if (gen != _openGen) return;
         LoadedImage li;

@@ -123,4 +123,24 @@ public class ScrollTests
         Assert.Equal((0, H + 220), (st.Seams, h));
         Assert.Equal(Rows(page, W, 0, 300, 0, 36), Rows(img, W, Top, 300, 0, 36));
     }
+
+    [Fact]
+    public void BlankStripAtThePageTopAndABlinkAtItsEndKeepRowsInPlace()
+    {
+        // The page's first 50 rows are blank, so the first step leaves the rows under the header as they were.
+        var page = Noise(300, 1);
+        page.AsSpan(0, 50 * W * 4).Fill(0xFF);
+        var st = new ScrollStitch(W, H, Frame(page, 0));
+        foreach (var at in new[] { 30, 65, 120, 180, 220 })
+            Assert.Equal(ScrollStitch.Step.Moved, st.Add(Frame(page, at), 0));
+        Assert.Equal(Top + st.TotalShift, st.LastFrameRow(Top));
+
+        // At the page's end a caret blinks in the last screen, with a guess from the wheel.
+        var blink = Frame(page, 220);
+        for (var r = 60; r < 64; r++) blink.AsSpan(((Top + r) * W + 10) * 4, 2 * 4).Fill(0);
+        Assert.Equal(ScrollStitch.Step.NoMove, st.Add(blink, 40));
+        var img = st.Result(out _, out var h, 30_000, ScrollStitch.Span.Full);
+        Assert.Equal((0, H + 220), (st.Seams, h));
+        Assert.Equal(page, Rows(img, W, Top, 300));
+    }
 }
