@@ -59,6 +59,8 @@ internal sealed class PdfEditSession
         if (!line.Editable)
             throw new InvalidOperationException(
                 "Эту строку изменить нельзя: её шрифт программа не разобрала.");
+        // A line queued again keeps only its latest text.
+        _edits.RemoveAll(e => ReferenceEquals(e.Line, line));
         // A null text is stored as empty, which removes the line's text.
         _edits.Add((page, line, text ?? ""));
     }
@@ -281,6 +283,9 @@ internal sealed class PdfEditSession
                 // The data is re-encoded with Flate, so the old Length and DecodeParms no longer
                 // describe it.
                 var sd = so.Dict.Copy(); sd.V.Remove("Length"); sd.V.Remove("DecodeParms");
+                // A form drawn on several pages also gets the lines edited on the other pages, so
+                // this page's rebuild does not undo their blanking.
+                parts.AddRange(_edits.Where(e => e.Page != pageIndex).SelectMany(e => e.Line.Runs).Where(r => r.Stream == stream).Select(r => (r.Op.Start, r.Op.End, Blank(r))));
                 objects[stream] = PdfStream.Flate(Splice(_f.Decode(so), parts), sd);
             }
 
@@ -439,8 +444,8 @@ internal sealed class PdfEditSession
         int at = 0;
         foreach (var (s, e, v) in parts.OrderBy(p => p.Start))
         {
-            // Parts are ordered by start. A run listed twice, which happens when the same line is
-            // queued twice, starts before `at` and keeps only its first replacement.
+            // Parts are ordered by start. A run listed twice, which happens when the same form line
+            // is edited on two pages, starts before `at` and keeps only its first replacement.
             if (s < at) continue; // overlapping part: skipped
             ms.Write(data, at, s - at);
             // The spaces keep the inserted operators from fusing with the tokens on either side.

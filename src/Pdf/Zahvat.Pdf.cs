@@ -510,6 +510,11 @@ internal sealed class PdfFile
             PdfWriter.Write(ms, kv.Value);
             PdfWriter.Ascii(ms, "\nendobj\n");
         }
+        // A cross reference rebuilt by scanning has no section to link back to with Prev, so the
+        // new section lists every object, unchanged ones at their place in the original data.
+        if (_startXref == 0)
+            foreach (var (num, e) in _xref)
+                if (e.Type == 1 && !offsets.ContainsKey(num)) offsets[num] = (e.A, e.B);
 
         int size = Math.Max((Trailer["Size"] as PdfNum)?.I ?? 0, offsets.Count == 0 ? 0 : offsets.Keys.Max() + 1);
         if (_nextNum > size) size = _nextNum;
