@@ -79,7 +79,8 @@ sealed class EditorWindow : Window
             CornerRadius = new CornerRadius(0), UseAeroCaptionButtons = false,
         });
         // Any failure to get an icon is ignored; the window then keeps its default icon.
-        try { Icon = Imaging.CreateBitmapSourceFromHIcon(System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath).Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions()); } catch { }
+        // The bitmap is a copy, so the extracted icon is freed at once.
+        try { using var ico = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath); Icon = Imaging.CreateBitmapSourceFromHIcon(ico.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions()); } catch { }
 
         using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("editor.xaml"))
             View = (FrameworkElement)XamlReader.Load(s);

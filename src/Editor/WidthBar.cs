@@ -179,7 +179,8 @@ internal sealed class WidthBar
 			SelectionBrush = Palette.Brush(Palette.Util),
 			ToolTip = "Число от 1 до 60. Enter — применить, стрелки ↑ ↓ — на шаг"
 		};
-		_box.KeyDown += (s, e) =>
+		// Preview: the text box's own caret commands take the arrow keys before KeyDown.
+		_box.PreviewKeyDown += (s, e) =>
 		{
 			if (e.Key == Key.Enter)
 			{
