@@ -137,7 +137,7 @@ internal sealed class OverlayWindow : Window
         double l = (h.X + h.Width - Shot.X) / scale - sz.Width;
         double t = (h.Y + h.Height - Shot.Y) / scale + 8;
         // Flip above when the toolbar would come within 4 DIPs of the bottom edge.
-        if (t + sz.Height > H - 4) { t = (h.Y + h.Height - Shot.Y) / scale - sz.Height - 8; }
+        if (t + sz.Height > H - 4) { t = (h.Y - Shot.Y) / scale - sz.Height - 8; }
         // Math.Max keeps the upper bound at least 4, so Math.Clamp never gets min > max and throw
         // when the toolbar is wider than the monitor. The toolbar then pins to the left margin.
         l = Math.Clamp(l, 4, Math.Max(4, W - sz.Width - 4));
