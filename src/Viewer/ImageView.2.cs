@@ -180,6 +180,15 @@ sealed class ImageView : FrameworkElement
         Cursor = Cursors.Arrow;
     }
 
+    // захват мыши отняли посреди перетаскивания (другое окно): перетаскивание кончается
+    protected override void OnLostMouseCapture(MouseEventArgs e)
+    {
+        base.OnLostMouseCapture(e);
+        if (_dragFrom is null) return;
+        _dragFrom = null;
+        Cursor = Cursors.Arrow;
+    }
+
     // боковые кнопки мыши листают список
     protected override void OnMouseUp(MouseButtonEventArgs e)
     {

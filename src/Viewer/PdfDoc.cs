@@ -132,30 +132,38 @@ public sealed partial class PdfDoc : IDisposable
             // Continuations of awaiting callers must not run on the worker, or they would hold up
             // the queue.
             var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-            // After Stop, calls fail at once instead of queueing work that would never run.
-            if (Queue.IsAddingCompleted)
+            // The check and the add hold Gate, as Stop does, so Stop cannot complete the queue
+            // between them.
+            lock (Gate)
             {
-                tcs.SetException(new ObjectDisposedException("PDF уже закрыт: программа выходит"));
-                return tcs.Task;
+                // After Stop, calls fail at once instead of queueing work that would never run.
+                if (Queue.IsAddingCompleted)
+                {
+                    tcs.SetException(new ObjectDisposedException("PDF уже закрыт: программа выходит"));
+                    return tcs.Task;
+                }
+                Start();
+                Queue.Add(() =>
+                {
+                    try { tcs.SetResult(f()); }
+                    catch (Exception ex) { tcs.SetException(ex); }
+                });
             }
-            Start();
-            Queue.Add(() =>
-            {
-                try { tcs.SetResult(f()); }
-                catch (Exception ex) { tcs.SetException(ex); }
-            });
             return tcs.Task;
         }
 
         public static void Post(Action a)
         {
-            if (Queue.IsAddingCompleted) return;
-            Start();
-            Queue.Add(() =>
+            lock (Gate)
             {
-                try { a(); }
-                catch { }
-            });
+                if (Queue.IsAddingCompleted) return;
+                Start();
+                Queue.Add(() =>
+                {
+                    try { a(); }
+                    catch { }
+                });
+            }
         }
 
         public static void Stop()
@@ -163,15 +171,15 @@ public sealed partial class PdfDoc : IDisposable
             lock (Gate)
             {
                 if (_thread == null || Queue.IsAddingCompleted) return;
+                // Queued before CompleteAdding, so it runs after all earlier jobs and the loop then
+                // ends.
+                Queue.Add(() =>
+                {
+                    foreach (var doc in Live.ToArray()) doc.ReleaseNow();
+                    GpuRelease();
+                });
+                Queue.CompleteAdding();
             }
-            // Queued before CompleteAdding, so it runs after all earlier jobs and the loop then
-            // ends.
-            Queue.Add(() =>
-            {
-                foreach (var doc in Live.ToArray()) doc.ReleaseNow();
-                GpuRelease();
-            });
-            Queue.CompleteAdding();
             // Waits at most 3 seconds; the background thread cannot block exit beyond that.
             _thread.Join(3000);
         }

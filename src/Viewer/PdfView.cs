@@ -478,7 +478,8 @@ internal sealed class PdfView : FrameworkElement, IViewSurface
         BitmapSource? bmp = null;
         try { bmp = await _render(doc, page, w, h); }
         catch (Exception ex) { if (gen == _gen && _failed.Add(page)) App.Log($"Просмотр: страница PDF не нарисовалась — {ex.GetType().Name} 0x{ex.HResult:X8}"); }
-        _busy = false;
+        // A render for an older document leaves _busy to the newer one that Show started.
+        if (gen == _gen) _busy = false;
         if (gen == _gen && bmp != null && _bmp != null)
         {
             _bmp[page] = bmp;
