@@ -1,4 +1,4 @@
-// Stand-in for Vortice.WIC: only what src/jpeg444.cs calls. It encodes for real, through
+// Stand-in for Vortice.WIC: only what src/Jpeg444.cs calls. It encodes for real, through
 // BitMiracle.LibJpeg.NET, always at 4:4:4 (no chroma subsampling).
 using BitMiracle.LibJpeg.Classic;
 
