@@ -832,7 +832,7 @@ sealed class Controller
         if (result == null) { App.Log("С прокруткой: отменено"); return; }
         App.Log($"С прокруткой: {result.Width}×{result.Height}, шагов {scroll.Steps}, {sw.ElapsedMilliseconds / 1000.0:0.0} с"
             + (scroll.Note != null ? " · " + scroll.Note : ""));
-        await Output_(result, "", OutputAction.Default,
+        await SaveOrCopy(result, "", OutputAction.Default,
             t => "С прокруткой: " + char.ToLowerInvariant(t[0]) + t[1..], scroll.Note);
     }
 
@@ -912,7 +912,7 @@ sealed class Controller
         }
 
         var hdr = shots.Any(s => s.Hdr && s.X < r.X + r.Width && r.X < s.X + s.Width && s.Y < r.Y + r.Height && r.Y < s.Y + s.Height);
-        return Output_(img, "", action, null, note, hdr: hdr);
+        return SaveOrCopy(img, "", action, null, note, hdr: hdr);
     }
 
     /// <summary>Редактор открывается из обоих мест: из захвата и из просмотра.</summary>
@@ -931,7 +931,7 @@ sealed class Controller
             };
 
             var win = new EditorWindow(img, (res, action) =>
-                Output_(res, "", action,
+                SaveOrCopy(res, "", action,
                     t => "Правка: " + char.ToLowerInvariant(t[0]) + t[1..], null, basePath), paint);
             win.Show();
             win.Activate();
@@ -950,7 +950,7 @@ sealed class Controller
     /// Снимок — в файл и/или в буфер обмена, по действию и настройкам.
     /// editOf — исправленный файл: правка пишется рядом с ним.
     /// </summary>
-    async Task<bool> Output_(Image32 img, string suffix, OutputAction action,
+    async Task<bool> SaveOrCopy(Image32 img, string suffix, OutputAction action,
                              Func<string, string> retitle, string note, string editOf = null, bool hdr = false)
     {
         var format = Settings.Format;
