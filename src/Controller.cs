@@ -290,8 +290,8 @@ sealed class Controller
         timer.Tick += async (_, _) =>
         {
             timer.Interval = UpdateCheck.Every;
-            var info = await UpdateCheck.FetchAsync("1.0.1");
-            if (info == null || !UpdateCheck.IsNewer(info.Version, "1.0.1")) return;
+            var info = await UpdateCheck.FetchAsync(App.Version);
+            if (info == null || !UpdateCheck.IsNewer(info.Version, App.Version)) return;
             // An unchanged answer from the site does not rebuild the menu.
             if (_update?.Version == info.Version) return;    // сайт ответил то же самое
 
