@@ -155,7 +155,7 @@ internal sealed class ShotFx : Window
     internal static (Storyboard sb, int revealMs) Scene(Canvas canvas, Rect sel, double cover, Rect? target, BitmapSource? src)
     {
         var sb = new Storyboard(); var ease = new KeySpline(0.25, 0.1, 0.25, 1);
-        static void mc(DependencyObject o, string path, (int at, double v, bool discrete)[] keys, ref Storyboard storage, KeySpline ease)
+        static void Animate(DependencyObject o, string path, (int at, double v, bool discrete)[] keys, ref Storyboard storage, KeySpline ease)
         {
             var da = new DoubleAnimationUsingKeyFrames();
             foreach (var (at, v, discrete) in keys)
@@ -176,18 +176,17 @@ internal sealed class ShotFx : Window
         canvas.Children.Add(flash);
         // A selection covering more than 60% of the monitor gets a softer flash.
         double peak = cover > 0.6 ? 0.4 : 0.85;
-        mc(flash, nameof(Opacity), new[] { (0, 0d, true), (FlashUpMs, peak, false),
+        Animate(flash, nameof(Opacity), new[] { (0, 0d, true), (FlashUpMs, peak, false),
             (FlashMs, 0d, false) }, ref sb, ease);
         // Flash only. Returning -1 means no timed reveal is scheduled.
         if (target == null || src == null) return (sb, -1);
 
-        Border? shot = null; TransformGroup? tr = null;
-        shot = new Border { Width = sel.Width, Height = sel.Height, Opacity = 0,
+        var shot = new Border { Width = sel.Width, Height = sel.Height, Opacity = 0,
             BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(4),
             Background = new ImageBrush(src) { Stretch = Stretch.Fill },
             BorderBrush = new SolidColorBrush(Color.FromArgb(0x99, 0xff, 0xff, 0xff)) };
         RenderOptions.SetBitmapScalingMode(shot, BitmapScalingMode.HighQuality);
-        tr = new TransformGroup();
+        var tr = new TransformGroup();
         tr.Children.Add(new ScaleTransform(1, 1)); tr.Children.Add(new TranslateTransform(0, 0));
         shot.RenderTransform = tr;
         Canvas.SetLeft(shot, sel.X); Canvas.SetTop(shot, sel.Y);
@@ -205,17 +204,17 @@ internal sealed class ShotFx : Window
         int tg = FlyAtMs + FlyMs; // 483
         // The copy appears at full opacity as the flash fades, and it fades out over OutMs after
         // landing.
-        mc(shot, nameof(Opacity), new[] { (0, 0d, true), (FlyAtMs, 1d, true),
+        Animate(shot, nameof(Opacity), new[] { (0, 0d, true), (FlyAtMs, 1d, true),
             (tg, 1d, true), (tg + OutMs, 0d, false) }, ref sb, ease);
         string p = "(UIElement.RenderTransform).(TransformGroup.Children)[0].";
-        mc(shot, p + "(ScaleTransform.ScaleX)", new[] { (0, 1d, true), (FlyAtMs, 1d, true),
+        Animate(shot, p + "(ScaleTransform.ScaleX)", new[] { (0, 1d, true), (FlyAtMs, 1d, true),
             (tg, s, false) }, ref sb, ease);
-        mc(shot, p + "(ScaleTransform.ScaleY)", new[] { (0, 1d, true), (FlyAtMs, 1d, true),
+        Animate(shot, p + "(ScaleTransform.ScaleY)", new[] { (0, 1d, true), (FlyAtMs, 1d, true),
             (tg, s, false) }, ref sb, ease);
         p = "(UIElement.RenderTransform).(TransformGroup.Children)[1].";
-        mc(shot, p + "(TranslateTransform.X)", new[] { (0, 0d, true), (FlyAtMs, 0d, true),
+        Animate(shot, p + "(TranslateTransform.X)", new[] { (0, 0d, true), (FlyAtMs, 0d, true),
             (tg, dx, false) }, ref sb, ease);
-        mc(shot, p + "(TranslateTransform.Y)", new[] { (0, 0d, true), (FlyAtMs, 0d, true),
+        Animate(shot, p + "(TranslateTransform.Y)", new[] { (0, 0d, true), (FlyAtMs, 0d, true),
             (tg, dy, false) }, ref sb, ease);
         // The toast is revealed 26 ms before the shot lands, at 483 - 26 = 457 ms.
         return (sb, tg - ToastLeadMs);
