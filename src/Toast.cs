@@ -430,9 +430,9 @@ internal sealed partial class Toast : Window
     /// <summary>Teal filled button: lightens on hover, shifts down 1 px while pressed.</summary>
     private static Style PrimaryStyle()
     {
-        static ColorAnimation To(byte r, byte f, byte o)
+        static ColorAnimation To(byte r, byte g, byte b)
         {
-            var a = new ColorAnimation(Color.FromRgb(r, f, o), TimeSpan.FromMilliseconds(150));
+            var a = new ColorAnimation(Color.FromRgb(r, g, b), TimeSpan.FromMilliseconds(150));
             // "Bg" is the border named in the template below.
             Storyboard.SetTargetName(a, "Bg");
             Storyboard.SetTargetProperty(a, new PropertyPath("(Border.Background).(SolidColorBrush.Color)"));
