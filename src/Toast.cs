@@ -313,7 +313,7 @@ internal sealed partial class Toast : Window
                 if (mark)
                 {
                     btn.Style = PrimaryStyle();
-                    btn.FontSize = Edge;
+                    btn.FontSize = 12;
                     btn.ToolTip = "Откроется страница Захвата на valvavex.ru";
                 }
                 // The action runs before the toast closes.
