@@ -76,13 +76,13 @@ sealed partial class MainWindow : Window
     // Backspace and Delete save an empty Hotkey, which clears the binding instead of cancelling
     // the recording.
     if (key == Key.Back || key == Key.Delete) { StopRecording(new Hotkey()); return; }
-    bool deadKey = key == Key.LeftShift || key == Key.RightShift ||
-                   key == Key.LeftCtrl || key == Key.RightCtrl ||
-                   key == Key.LeftAlt || key == Key.RightAlt ||
-                   key == Key.LWin || key == Key.RWin;
+    bool modifier = key == Key.LeftShift || key == Key.RightShift ||
+                    key == Key.LeftCtrl || key == Key.RightCtrl ||
+                    key == Key.LeftAlt || key == Key.RightAlt ||
+                    key == Key.LWin || key == Key.RWin;
     // A lone modifier does not finish recording; the loop waits for a real key and takes the
     // modifiers held with it.
-    if (deadKey) return;
+    if (modifier) return;
 
     // Modifier bits are Alt = 1, Ctrl = 2, Shift = 4, Win = 8, so Ctrl+Shift+S gives mods 6 with
     // the virtual key of S.
