@@ -19,7 +19,7 @@ sealed partial class MainWindow : Window
   /// Names resolve in the XAML namescope of the loaded root, not of the window, so every lookup
   /// goes through _root.
   /// </summary>
-  T F<T>(string name) where T : class => (T)(object)_root.FindName(name);
+  T F<T>(string name) where T : class => (T)_root.FindName(name);
 
   // ---------- заполнение и связка ----------
 
