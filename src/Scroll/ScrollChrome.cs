@@ -108,7 +108,7 @@ internal sealed class ScrollChrome
         var border = new FrameworkElementFactory(typeof(Border));
         border.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
         border.SetValue(Border.BackgroundProperty, primary ? Palette.Brush(Palette.Teal) : Brushes.Transparent);
-        border.SetValue(Border.BorderBrushProperty, primary ? Palette.Brush(Palette.Teal) : Palette.Brush(Color.FromRgb(0x2A, 0x33, 0x38)));
+        border.SetValue(Border.BorderBrushProperty, primary ? Palette.Brush(Palette.Teal) : Palette.Brush(Palette.Line));
         border.SetValue(Border.BorderThicknessProperty, new Thickness(1));
         border.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Control.PaddingProperty));
         var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
@@ -163,7 +163,7 @@ internal sealed class ScrollChrome
         SetWindowPos(ph, Topmost, x, y, 0, 0, NoActivateSwp | NoSize | ShowWindow);
 
         // Обводка — полосками снаружи рамки, чтобы не попасть в снимок.
-        var s = 3;          // верхняя и нижняя полоски заходят на углы
+        var s = Edge;       // верхняя и нижняя полоски заходят на углы
         var segs = new[]
         {
             (_r.X - s, _r.Y - s, _r.Width + 2 * s, Edge),              // сверху
