@@ -147,20 +147,20 @@ internal sealed class ScrollChrome
     {
         // Shown first, so the handle exists and GetWindowRect returns the laid-out size.
         _panel.Show();
-        var ph = new System.Windows.Interop.WindowInteropHelper(_panel).Handle;
-        GetWindowRect(ph, out var pr);
+        var hwnd = new System.Windows.Interop.WindowInteropHelper(_panel).Handle;
+        GetWindowRect(hwnd, out var pr);
         var pw = pr.Right - pr.Left;
-        var ph2 = pr.Bottom - pr.Top;
+        var ph = pr.Bottom - pr.Top;
         // Под нижним краем; не влезает — над верхним; вовсе ни туда — внутри рамки у нижнего края.
         var x = Math.Clamp(_r.X + (_r.Width - pw) / 2, _m.X + 8, Math.Max(_m.X + 8, _m.X + _m.Width - pw - 8));
         int y;
         // Example: frame bottom 900, panel height 50 and monitor bottom 1080 give 900 + 3 + 10 +
         // 50 = 963, which fits, so y = 913.
-        if (_r.Y + _r.Height + Edge + 10 + ph2 <= _m.Y + _m.Height) y = _r.Y + _r.Height + Edge + 10;
-        else if (_r.Y - Edge - 10 - ph2 >= _m.Y) y = _r.Y - Edge - 10 - ph2;
-        else { y = _r.Y + _r.Height - ph2 - 24; Overlaps = true; }
+        if (_r.Y + _r.Height + Edge + 10 + ph <= _m.Y + _m.Height) y = _r.Y + _r.Height + Edge + 10;
+        else if (_r.Y - Edge - 10 - ph >= _m.Y) y = _r.Y - Edge - 10 - ph;
+        else { y = _r.Y + _r.Height - ph - 24; Overlaps = true; }
         // NoSize keeps the size WPF computed and only moves the window.
-        SetWindowPos(ph, Topmost, x, y, 0, 0, NoActivateSwp | NoSize | ShowWindow);
+        SetWindowPos(hwnd, Topmost, x, y, 0, 0, NoActivateSwp | NoSize | ShowWindow);
 
         // Обводка — полосками снаружи рамки, чтобы не попасть в снимок.
         var s = Edge;       // верхняя и нижняя полоски заходят на углы
