@@ -105,9 +105,9 @@ internal sealed class ScrollCapture
                     From = p.FirstTop, At = main.LastFrameRow(p.FirstTop),
                 });
             }
-            var composed = ScrollCompose.Compose(background, bw, bh, built, MaxHeight, out var iy);
+            var composed = ScrollCompose.Compose(background, bw, bh, built, MaxHeight, out var composedHeight);
             App.Log($"С прокруткой: частей, что прокручиваются отдельно, — {parts.Count}");
-            return new Image32 { Width = bw, Height = iy, Bgra = composed };
+            return new Image32 { Width = bw, Height = composedHeight, Bgra = composed };
         }
         finally
         {
