@@ -193,8 +193,8 @@ namespace Zahvat.Editor
             {
                 Width = 92, Height = 30, Margin = new Thickness(8, 0, 0, 0), VerticalContentAlignment = VerticalAlignment.Center,
                 FontFamily = FontStore.PlexMono, FontSize = 13, Padding = new Thickness(6, 0, 6, 0), MaxLength = 7,
-                Foreground = Palette.Brush(Color.FromRgb(232, 236, 238)), Background = Palette.Brush(Color.FromRgb(15, 19, 21)),
-                BorderBrush = Palette.Brush(Color.FromRgb(42, 51, 56)), BorderThickness = new Thickness(1),
+                Foreground = Palette.Brush(Palette.Text), Background = Palette.Brush(Palette.Card),
+                BorderBrush = Palette.Brush(Palette.Line), BorderThickness = new Thickness(1),
                 CaretBrush = Palette.Brush(Palette.UtilLight), SelectionBrush = Palette.Brush(Palette.Util),
                 ToolTip = "Код цвета, например #E5484D. Enter — применить"
             };
@@ -228,8 +228,8 @@ namespace Zahvat.Editor
             return new Border
             {
                 Margin = new Thickness(10, 4, 10, HueH),
-                Background = Palette.Brush(Color.FromRgb(20, 26, 29)),
-                BorderBrush = Palette.Brush(Color.FromRgb(42, 51, 56)),
+                Background = Palette.Brush(Palette.Bg),
+                BorderBrush = Palette.Brush(Palette.Line),
                 BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10),
                 Padding = new Thickness(12, 10, 12, 12),
                 Effect = new System.Windows.Media.Effects.DropShadowEffect
@@ -241,7 +241,7 @@ namespace Zahvat.Editor
         private static TextBlock Caption(string text, double top) => new TextBlock
         {
             Text = text, FontSize = 11, FontWeight = FontWeights.SemiBold,
-            Foreground = Palette.Brush(Color.FromRgb(138, 150, 156)), Margin = new Thickness(2, top, 0, 6)
+            Foreground = Palette.Brush(Palette.Muted), Margin = new Thickness(2, top, 0, 6)
         };
 
         // Знак пипетки: контур из трёх отрезков со скруглёнными концами.
