@@ -227,7 +227,7 @@ namespace Zahvat.Editor
 
             return new Border
             {
-                Margin = new Thickness(10, 4, 10, HueH),
+                Margin = new Thickness(10, 4, 10, 14),
                 Background = Palette.Brush(Palette.Bg),
                 BorderBrush = Palette.Brush(Palette.Line),
                 BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10),
