@@ -16,7 +16,7 @@ namespace Zahvat.Editor;
 /// </summary>
 internal sealed class WidthBar
 {
-	private static readonly Color Violet = Color.FromRgb(108, 92, 214);
+	private static readonly Color Violet = Palette.Util;
 	private static readonly Color Text = Color.FromRgb(199, 207, 211);
 	/// <summary>Всплывающая панель регулятора из XAML.</summary>
 	private readonly Popup _popup;
@@ -108,7 +108,7 @@ internal sealed class WidthBar
 		{
 			Height = 60,
 			CornerRadius = new CornerRadius(6),
-			Background = new SolidColorBrush(Color.FromRgb(15, 19, 21)),
+			Background = new SolidColorBrush(Palette.Card),
 			BorderBrush = new SolidColorBrush(Color.FromRgb(35, 43, 48)),
 			BorderThickness = new Thickness(1),
 			ClipToBounds = true,
@@ -133,7 +133,7 @@ internal sealed class WidthBar
 				Margin = new Thickness(0, 0, 3, 3),
 				CornerRadius = new CornerRadius(6),
 				Cursor = Cursors.Hand,
-				BorderBrush = new SolidColorBrush(Color.FromRgb(42, 51, 56)),
+				BorderBrush = new SolidColorBrush(Palette.Line),
 				BorderThickness = new Thickness(1),
 				ToolTip = "Толщина " + t,
 				Child = num
@@ -158,7 +158,7 @@ internal sealed class WidthBar
 		{
 			Text = "Своя, 1–60:",
 			FontSize = 12.0,
-			Foreground = new SolidColorBrush(Color.FromRgb(138, 150, 156)),
+			Foreground = new SolidColorBrush(Palette.Muted),
 			VerticalAlignment = VerticalAlignment.Center,
 			Margin = new Thickness(2, 0, 8, 0)
 		});
@@ -171,9 +171,9 @@ internal sealed class WidthBar
 			FontFamily = FontStore.PlexMono,
 			FontSize = 13,
 			MaxLength = 2,
-			Foreground = new SolidColorBrush(Color.FromRgb(232, 236, 238)),
-			Background = new SolidColorBrush(Color.FromRgb(15, 19, 21)),
-			BorderBrush = new SolidColorBrush(Color.FromRgb(42, 51, 56)),
+			Foreground = new SolidColorBrush(Palette.Text),
+			Background = new SolidColorBrush(Palette.Card),
+			BorderBrush = new SolidColorBrush(Palette.Line),
 			BorderThickness = new Thickness(1),
 			CaretBrush = Palette.Brush(Palette.UtilLight),
 			SelectionBrush = Palette.Brush(Palette.Util),
@@ -212,7 +212,7 @@ internal sealed class WidthBar
 		{
 			Text = "[  ]  — тоньше / толще\n1–9 — сразу",
 			FontSize = 11,
-			Foreground = new SolidColorBrush(Color.FromRgb(90, 100, 105)),
+			Foreground = new SolidColorBrush(Palette.Faint),
 			VerticalAlignment = VerticalAlignment.Center,
 			Margin = new Thickness(14, 0, 0, 0)
 		});
@@ -221,8 +221,8 @@ internal sealed class WidthBar
 		return new Border
 		{
 			Margin = new Thickness(10, 4, 10, 14),
-			Background = new SolidColorBrush(Color.FromRgb(20, 26, 29)),
-			BorderBrush = new SolidColorBrush(Color.FromRgb(42, 51, 56)),
+			Background = new SolidColorBrush(Palette.Bg),
+			BorderBrush = new SolidColorBrush(Palette.Line),
 			BorderThickness = new Thickness(1),
 			CornerRadius = new CornerRadius(10),
 			Padding = new Thickness(12, 10, 12, 12),
@@ -236,7 +236,7 @@ internal sealed class WidthBar
 		Text = text,
 		FontSize = 11,
 		FontWeight = FontWeights.SemiBold,
-		Foreground = new SolidColorBrush(Color.FromRgb(138, 150, 156)),
+		Foreground = new SolidColorBrush(Palette.Muted),
 		Margin = new Thickness(2, top, 0, 6)
 	};
 
