@@ -73,7 +73,7 @@ internal sealed class EditorCanvas : FrameworkElement
 
     private static Pen MakeDash()
     {
-        Pen p = new(new SolidColorBrush(Color.FromRgb(0x35, 0xB8, 0xB4)), 1.5)
+        Pen p = new(new SolidColorBrush(Palette.TealLight), 1.5)
         {
             DashStyle = new DashStyle(new double[] { 4, 3 }, 0),
         };
@@ -212,12 +212,12 @@ internal sealed class EditorCanvas : FrameworkElement
         // HEX chip: picked color swatch + hex.
         Color col = SampleAt(h);
         Rect chip = new(lx, ly + Loupe + 4, Loupe, Chip - 4);
-        dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromRgb(0x14, 0x1A, 0x1D)), new Pen(new SolidColorBrush(Color.FromRgb(0x2A, 0x33, 0x38)), 1), chip, 5, 5);
+        dc.DrawRoundedRectangle(new SolidColorBrush(Palette.Bg), new Pen(new SolidColorBrush(Palette.Line), 1), chip, 5, 5);
         dc.DrawRoundedRectangle(new SolidColorBrush(col), new Pen(new SolidColorBrush(Color.FromRgb(0x3A, 0x45, 0x4B)), 1),
             new Rect(chip.X + 5, chip.Y + 4, 12, 12), 3, 3);
         FormattedText ft = new(EditRules.Hex(EditRules.Rgb(col.R, col.G, col.B)), System.Globalization.CultureInfo.InvariantCulture,
             FlowDirection.LeftToRight, new Typeface(FontStore.PlexMono, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal),
-            11, new SolidColorBrush(Color.FromRgb(0xE8, 0xEC, 0xEE)), VisualTreeHelper.GetDpi(this).PixelsPerDip);
+            11, new SolidColorBrush(Palette.Text), VisualTreeHelper.GetDpi(this).PixelsPerDip);
         dc.DrawText(ft, new Point(chip.X + 22, chip.Y + (chip.Height - ft.Height) / 2));
     }
 
@@ -371,7 +371,7 @@ internal sealed class EditorCanvas : FrameworkElement
             Tool.Marker => new MarkerMark { Color = Color, R = r },
             Tool.Fill => new FillMark { Color = Color, R = r },
             // Blur: the preview is only the region outline; the blur mark is made on commit.
-            Tool.Blur => new RectMark { Color = Color.FromRgb(0x35, 0xB8, 0xB4), Width = Math.Max(1, 1.5 / K), R = r },
+            Tool.Blur => new RectMark { Color = Palette.TealLight, Width = Math.Max(1, 1.5 / K), R = r },
             _ => null,
         };
         // Crop keeps no mark preview; only the pixel box is shown and dimmed.
