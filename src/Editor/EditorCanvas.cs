@@ -194,14 +194,14 @@ internal sealed class EditorCanvas : FrameworkElement
         lx = Math.Max(0, lx); ly = Math.Max(0, ly);
 
         Rect box = new(lx, ly, Loupe, Loupe);
-        DrawingGroup art2 = new();
+        DrawingGroup magnified = new();
         // Scaling is set on the drawing group, not the canvas, so the magnified pixels stay blocky
         // even when the canvas uses Fant below 100% zoom.
-        RenderOptions.SetBitmapScalingMode(art2, BitmapScalingMode.NearestNeighbor);
-        using (DrawingContext g = art2.Open()) g.DrawImage(src, box);
+        RenderOptions.SetBitmapScalingMode(magnified, BitmapScalingMode.NearestNeighbor);
+        using (DrawingContext g = magnified.Open()) g.DrawImage(src, box);
 
         dc.PushClip(new RectangleGeometry(box, 6, 6));
-        dc.DrawDrawing(art2);
+        dc.DrawDrawing(magnified);
         // Center cell marks the pointer; black first, white over it (never rely on one alone).
         Rect center = new(lx + c * LoupeCell, ly + c * LoupeCell, LoupeCell, LoupeCell);
         dc.DrawRectangle(null, new Pen(Brushes.Black, 3), center);
