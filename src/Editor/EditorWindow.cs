@@ -416,7 +416,7 @@ sealed class EditorWindow : Window
     /// Tool buttons are radio buttons. Checking one unchecks the rest and runs the tool-change
     /// handler.
     /// </summary>
-    void Pick(string name) => ((ToggleButton)F<RadioButton>(name)).IsChecked = true;
+    void Pick(string name) => F<RadioButton>(name).IsChecked = true;
 
     async Task Deliver(OutputAction action)
     {
