@@ -41,14 +41,14 @@ public abstract class Mark
     protected static bool IsLight(Color c) => 0.2126 * c.R + 0.7152 * c.G + 0.0722 * c.B > 150;
 }
 
-/// <summary>① straight segment.</summary>
+/// <summary>Straight segment.</summary>
 public sealed class LineMark : Mark
 {
     public Point A, B;
     public override void Draw(DrawingContext dc) => dc.DrawLine(PenOf(Color, Width), A, B);
 }
 
-/// <summary>② freehand curve; smoothed on screen via quadratic segments midpoint to midpoint, the
+/// <summary>Freehand curve; smoothed on screen via quadratic segments midpoint to midpoint, the
 /// last segment reaching the final point. One point = round dot.</summary>
 public sealed class PencilMark : Mark
 {
@@ -76,7 +76,7 @@ public sealed class PencilMark : Mark
     }
 }
 
-/// <summary>③ arrow: stroked shaft + a triangular head filled at the endpoint. The shaft ends a
+/// <summary>Arrow: stroked shaft + a triangular head filled at the endpoint. The shaft ends a
 /// little inside the head.</summary>
 public sealed class ArrowMark : Mark
 {
@@ -116,7 +116,7 @@ public sealed class ArrowMark : Mark
     }
 }
 
-/// <summary>④ rectangle outline, corners rounded by the stroke width.</summary>
+/// <summary>Rectangle outline, corners rounded by the stroke width.</summary>
 public sealed class RectMark : Mark
 {
     public Rect R;
@@ -124,7 +124,7 @@ public sealed class RectMark : Mark
         dc.DrawRoundedRectangle(null, PenOf(Color, Width), R, Width, Width);
 }
 
-/// <summary>⑤ ellipse outline.</summary>
+/// <summary>Ellipse outline.</summary>
 public sealed class EllipseMark : Mark
 {
     public Rect R;
@@ -135,7 +135,7 @@ public sealed class EllipseMark : Mark
     }
 }
 
-/// <summary>⑥ highlighter: semi-transparent fill, no outline — type shows through.</summary>
+/// <summary>Highlighter: semi-transparent fill, no outline — type shows through.</summary>
 public sealed class MarkerMark : Mark
 {
     public Rect R;
@@ -145,7 +145,7 @@ public sealed class MarkerMark : Mark
     public override void Draw(DrawingContext dc) => dc.DrawRectangle(BrushOf(Color, 95), null, R);
 }
 
-/// <summary>⑦ solid block: hides what is underneath.</summary>
+/// <summary>Solid block: hides what is underneath.</summary>
 public sealed class FillMark : Mark
 {
     public Rect R;
