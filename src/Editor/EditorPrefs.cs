@@ -19,7 +19,7 @@ public sealed class EditorPrefs
         if (EditRules.TryParseHex(color, out var rgb)) p.Color = rgb;
         // Invalid hex is dropped, duplicates are removed and at most seven are kept in order. An
         // empty result keeps the default swatches.
-        var list = (quick ?? []).Select(s => EditRules.TryParseHex(s, out var v) ? v : -1).Where(v => v >= 0).Distinct().Take(7).ToList();
+        var list = (quick ?? []).Select(s => EditRules.TryParseHex(s, out var v) ? v : -1).Where(v => v >= 0).Distinct().Take(ColorBar.QuickCount).ToList();
         if (list.Count > 0) p.Quick = list;
         return p;
     }
