@@ -413,11 +413,11 @@ namespace Zahvat.Viewer
                                 // Each Y410 pixel is one 32-bit word with three 10-bit fields,
                                 // lowest bits first. They are stored in that order at q, q+1 and
                                 // q+2. The top two bits are ignored and alpha is set to opaque.
-                                uint iqq = (uint)row[x];
+                                uint word = (uint)row[x];
                                 int q = (y * w + x) * 4;
-                                pixels[q] = Wide((int)(iqq & 0x3FF));
-                                pixels[q + 1] = Wide((int)((iqq >> 10) & 0x3FF));
-                                pixels[q + 2] = Wide((int)((iqq >> 20) & 0x3FF));
+                                pixels[q] = Wide((int)(word & 0x3FF));
+                                pixels[q + 1] = Wide((int)((word >> 10) & 0x3FF));
+                                pixels[q + 2] = Wide((int)((word >> 20) & 0x3FF));
                                 pixels[q + 3] = 0xFFFF;
                             }
                         }
