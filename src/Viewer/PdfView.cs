@@ -197,9 +197,9 @@ internal sealed class PdfView : FrameworkElement, IViewSurface
     internal (int W, int H) NeedPx(int i)
     {
         var (w, h) = (_base![i].W * _zoom, _base![i].H * _zoom);
-        if (w * h > 16_000_000)
+        if (w * h > PdfDoc.MaxPixels)
         {
-            var k = Math.Sqrt(16_000_000 / (w * h));
+            var k = Math.Sqrt(PdfDoc.MaxPixels / (w * h));
             w *= k;
             h *= k;
         }
