@@ -299,7 +299,7 @@ internal sealed class PdfEditSession
             var r = l.First;
             // Letters the line's own font can't encode.
             var missing = string.Concat(PdfFont.Graphemes(text).Where(ch => r.Font.CodeOf(ch) < 0));
-            string? family = null, nfRes = null;
+            string? ownRes = null, nfRes = null;
             NewFont? nf = null;
             // What was done to this line, for the editor.
             var info = new LineInfo { Run = r };
@@ -315,8 +315,8 @@ internal sealed class PdfEditSession
                 if (code >= 0)
                 {
                     // The line's font has this letter: it's written with it, as before.
-                    family ??= FontResource(r, fonts);
-                    res = family; bytes = r.Font.Bytes(code);
+                    ownRes ??= FontResource(r, fonts);
+                    res = ownRes; bytes = r.Font.Bytes(code);
                     w = r.Font.Width(code) / 1000d * r.Size;
                 }
                 else
@@ -365,7 +365,7 @@ internal sealed class PdfEditSession
             info.Width = dx;
 
             if (nf == null) SameFont++;
-            else if (family == null) OtherFont++;
+            else if (ownRes == null) OtherFont++;
             else Mixed++;
 
             // The added text comes after the Q, so the graphics state is back to the page default
