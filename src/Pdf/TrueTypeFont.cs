@@ -283,12 +283,12 @@ internal sealed class TrueTypeFont
     private void ReadCmap()
     {
         _cmap = new Dictionary<int, int>();
-        var d = _data; int bA = _tables["cmap"].Offset;
-        int n = U16(d, bA + 2);
+        var d = _data; int cmap = _tables["cmap"].Offset;
+        int n = U16(d, cmap + 2);
         int best = -1, bestKind = -1;
         for (int i = 0; i < n; i++)
         {
-            int platform = U16(d, bA + 4 + i * 8), enc = U16(d, bA + 6 + i * 8), off = bA + (int)U32(d, bA + 8 + i * 8);
+            int platform = U16(d, cmap + 4 + i * 8), enc = U16(d, cmap + 6 + i * 8), off = cmap + (int)U32(d, cmap + 8 + i * 8);
             int format = U16(d, off);
             // Ranking: Windows full-Unicode format 12, then Unicode-platform format 12, then BMP
             // format 4. On a tie the first subtable wins. With none usable the map stays empty and
