@@ -382,7 +382,7 @@ internal static class PdfText
             if (med > 0.05 * em && near >= 0.6 * gaps.Count) track = med;
         }
         l.Tracking = track;
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         for (int i = 0; i < glyphs.Count; i++)
         {
             sb.Append(glyphs[i].T);

@@ -100,7 +100,7 @@ internal sealed class TrueTypeFont
     /// Keeps only letters and digits, lowercased: "Times New Roman" becomes "timesnewroman". Null
     /// becomes "".
     /// </summary>
-    private static string Flat(string s) => new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(s ?? "", char.IsLetterOrDigit))).ToLowerInvariant();
+    private static string Flat(string s) => new string((s ?? "").Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
 
     /// <summary>Splits a PDF font name into family, weight and italic.</summary>
     public static (string Family, int Weight, bool Italic) Parse(string name)
